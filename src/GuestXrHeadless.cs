@@ -149,11 +149,9 @@ namespace Teldalix.GuestXr.Library
             // none are lost before the loop starts.
             _client.EventReceived += OnEvent;
 
+            avatarTransformData = new Dictionary<string, AvatarTransformEventData>();
             _thread = new Thread(Loop);
             _thread.Start();
-            // Created after the thread starts. An event or disconnect handled before this line
-            // would use a null dictionary.
-            avatarTransformData = new Dictionary<string, AvatarTransformEventData>();
             Console.WriteLine("started thread!");
         }
 
@@ -226,11 +224,13 @@ namespace Teldalix.GuestXr.Library
         public void OnConnectedToMaster()
         {
             Console.WriteLine("OnConnectedToMaster");
+            _connected = true;
         }
 
         public void OnDisconnected(DisconnectCause cause)
         {
             Console.WriteLine(String.Format("OnDisconnected {0}", cause));
+            _connected = false;
             // Transforms are dropped on disconnect so stale positions are not returned after
             // reconnecting.
             avatarTransformData.Clear();
