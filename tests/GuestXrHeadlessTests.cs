@@ -296,23 +296,28 @@ public class GuestXrHeadlessTests
         Guest("master");
         Guest("master");
         var headset = new Headset("master");
+        new Headset("master");
 
-        Until(() => headset.Client.LocalPlayer.IsMasterClient);
+        Until(() => Logged().Contains("Master client switched to " + headset.Client.LocalPlayer.UserId));
+        Assert.True(headset.Client.LocalPlayer.IsMasterClient);
+        Assert.DoesNotContain("Master client switched to " + headset.Client.CurrentRoom.Players[2].UserId, Logged());
     }
 
     [Fact]
-    public void MasterRole_FallingBackToTheGuest_PassesToAHeadsetInTheRoomOrTheNextToJoin()
+    public void MasterRole_FallingBackToTheGuest_PassesToTheNextHeadsetToJoinOrOneInTheRoom()
     {
         Guest("fallback");
         var first = new Headset("fallback");
         Until(() => first.Client.LocalPlayer.IsMasterClient);
-        var second = new Headset("fallback");
+        string guestId = first.Client.CurrentRoom.Players[1].UserId;
 
         first.Client.OpLeaveRoom(false);
+        Until(() => Logged().Contains("Master client switched to " + guestId));
+        var second = new Headset("fallback");
         Until(() => second.Client.LocalPlayer.IsMasterClient);
 
-        second.Client.OpLeaveRoom(false);
         var third = new Headset("fallback");
+        second.Client.OpLeaveRoom(false);
         Until(() => third.Client.LocalPlayer.IsMasterClient);
     }
 
