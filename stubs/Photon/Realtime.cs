@@ -105,10 +105,7 @@ namespace Photon.Realtime
         {
             lock (Server.Lock)
             {
-                foreach (DictionaryEntry entry in propertiesToSet)
-                {
-                    CustomProperties[entry.Key] = entry.Value;
-                }
+                Server.Merge(CustomProperties, propertiesToSet);
                 Room?.Notify<IInRoomCallbacks>(c => c.OnPlayerPropertiesUpdate(this, propertiesToSet));
             }
             return true;
@@ -136,10 +133,7 @@ namespace Photon.Realtime
         {
             lock (Server.Lock)
             {
-                foreach (DictionaryEntry entry in propertiesToSet)
-                {
-                    CustomProperties[entry.Key] = entry.Value;
-                }
+                Server.Merge(CustomProperties, propertiesToSet);
                 Notify<IInRoomCallbacks>(c => c.OnRoomPropertiesUpdate(propertiesToSet));
             }
             return true;
@@ -169,6 +163,14 @@ namespace Photon.Realtime
     {
         internal static readonly object Lock = new object();
         internal static readonly Dictionary<string, Room> Rooms = new Dictionary<string, Room>();
+
+        internal static void Merge(Hashtable properties, Hashtable changes)
+        {
+            foreach (DictionaryEntry entry in changes)
+            {
+                properties[entry.Key] = entry.Value;
+            }
+        }
     }
 
     public class LoadBalancingClient
