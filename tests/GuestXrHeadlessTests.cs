@@ -97,6 +97,8 @@ public class GuestXrHeadlessTests
         var guest = Guest("full", 2);
         var headset = new Headset("full");
         Until(() => Logged().Contains("joined room full as"));
+        // The guest, as master, has handled the headset's arrival before it leaves.
+        Until(() => headset.Client.LocalPlayer.IsMasterClient);
 
         var late = Guest("full", 2);
         Until(() => Logged().Contains("OnJoinRoomFailed"));
