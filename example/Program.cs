@@ -46,6 +46,4 @@ foreach (byte code in new byte[] { 5, 0 })
 }
 
 guest.LeaveRoom();
-Thread.Sleep(200);
-// The guest's service thread runs until the process ends.
-Environment.Exit(0);
+guest.StopClient();

@@ -89,7 +89,7 @@ namespace Teldalix.GuestXr.Library
         private bool _quit;
         /// <summary>
         /// Holds the latest transform per avatar id. It is written on the service thread in OnEvent
-        /// and read by callers of GetTransformData.
+        /// and read by callers of GetTransformData, so each use holds its lock.
         /// </summary>
         private Dictionary<string, AvatarTransformEventData> avatarTransformData;
 
@@ -111,8 +111,8 @@ namespace Teldalix.GuestXr.Library
         }
 
         /// <summary>
-        /// The finalizer runs on the finalizer thread at an unknown time. Until then the loop
-        /// thread keeps servicing the client.
+        /// The finalizer runs on the finalizer thread at an unknown time, and only once StopClient
+        /// has ended the loop thread, which holds this guest until then.
         /// </summary>
         ~GuestXrHeadless()
         {
@@ -150,6 +150,7 @@ namespace Teldalix.GuestXr.Library
             _client.EventReceived += OnEvent;
 
             avatarTransformData = new Dictionary<string, AvatarTransformEventData>();
+            _quit = false;
             _thread = new Thread(Loop);
             _thread.Start();
             Console.WriteLine("started thread!");
@@ -163,13 +164,16 @@ namespace Teldalix.GuestXr.Library
                     // A later transform for the same avatar id replaces the earlier one, so only
                     // the newest is kept.
                     AvatarTransformEventData data = PunEventData.FromData<AvatarTransformEventData>(obj.CustomData);
-                    if (!avatarTransformData.ContainsKey(data.AvatarId))
+                    lock (avatarTransformData)
                     {
-                        avatarTransformData.Add(data.AvatarId, data);
-                    }
-                    else
-                    {
-                        avatarTransformData[data.AvatarId] = data;
+                        if (!avatarTransformData.ContainsKey(data.AvatarId))
+                        {
+                            avatarTransformData.Add(data.AvatarId, data);
+                        }
+                        else
+                        {
+                            avatarTransformData[data.AvatarId] = data;
+                        }
                     }
                     break;
                 case LiveDataEventCode:
@@ -183,7 +187,8 @@ namespace Teldalix.GuestXr.Library
         }
         
         /// <summary>
-        /// Services the client about 30 times a second (1000/30 = 33 ms sleep) until _quit is set.
+        /// Services the client about 30 times a second (1000/30 = 33 ms sleep) until _quit is set,
+        /// which OnDisconnected does.
         /// </summary>
         private void Loop(Object state)
         {
@@ -192,6 +197,14 @@ namespace Teldalix.GuestXr.Library
                 _client.Service();
                 Thread.Sleep(1000/30);
             }
+        }
+
+        /// <summary>
+        /// Disconnects; the loop thread ends once the disconnect is handled.
+        /// </summary>
+        public void StopClient()
+        {
+            _client.Disconnect(DisconnectCause.DisconnectByClientLogic);
         }
 
         public void OnStateChange(ClientState arg1, ClientState arg2)
@@ -231,9 +244,13 @@ namespace Teldalix.GuestXr.Library
         {
             Console.WriteLine(String.Format("OnDisconnected {0}", cause));
             _connected = false;
+            _quit = true;
             // Transforms are dropped on disconnect so stale positions are not returned after
             // reconnecting.
-            avatarTransformData.Clear();
+            lock (avatarTransformData)
+            {
+                avatarTransformData.Clear();
+            }
         }
 
         public void OnRegionListReceived(RegionHandler regionHandler)
@@ -288,9 +305,12 @@ namespace Teldalix.GuestXr.Library
         public AvatarTransformEventData GetTransformData(string avatarId)
         {
             AvatarTransformEventData data;
-            if (avatarTransformData.TryGetValue(avatarId, out data))
+            lock (avatarTransformData)
             {
-                return data;
+                if (avatarTransformData.TryGetValue(avatarId, out data))
+                {
+                    return data;
+                }
             }
 
             Console.WriteLine("The player or agent id " + avatarId + " was not found in the data");

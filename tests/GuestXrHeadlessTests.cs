@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using ExitGames.Client.Photon;
 using Photon.Realtime;
@@ -89,6 +90,28 @@ public class GuestXrHeadlessTests
             guest.PrintState();
             return Logged().Contains("\nTrue\n");
         });
+    }
+
+    [Fact]
+    public void StopClient_EndsTheLoopSoTheGuestCanBeCollected()
+    {
+        WeakReference guest = StoppedGuest();
+
+        Until(() =>
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            return !guest.IsAlive;
+        });
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static WeakReference StoppedGuest()
+    {
+        var guest = Guest("stop");
+        Until(() => Logged().Contains("joined room stop as"));
+        guest.StopClient();
+        return new WeakReference(guest);
     }
 
     [Fact]
