@@ -156,14 +156,14 @@ namespace Teldalix.GuestXr.Library
             Console.WriteLine("started thread!");
         }
 
-        void OnEvent(EventData obj)
+        void OnEvent(EventData photonEvent)
         {
-            switch (obj.Code)
+            switch (photonEvent.Code)
             {
                 case PlayerTransformEventCode:
                     // A later transform for the same avatar id replaces the earlier one, so only
                     // the newest is kept.
-                    AvatarTransformEventData data = PunEventData.FromData<AvatarTransformEventData>(obj.CustomData);
+                    AvatarTransformEventData data = PunEventData.FromData<AvatarTransformEventData>(photonEvent.CustomData);
                     lock (avatarTransformData)
                     {
                         if (!avatarTransformData.ContainsKey(data.AvatarId))
@@ -178,7 +178,7 @@ namespace Teldalix.GuestXr.Library
                     break;
                 case LiveDataEventCode:
                     // The cast throws if the payload is not a Dictionary<object, object>.
-                    Dictionary<object, object> updates = (Dictionary<object, object>)obj.CustomData;
+                    Dictionary<object, object> updates = (Dictionary<object, object>)photonEvent.CustomData;
                     LiveEventArgs liveData = new LiveEventArgs();
                     liveData.data = updates;
                     liveEventCallback?.Invoke(this, liveData);
@@ -207,9 +207,9 @@ namespace Teldalix.GuestXr.Library
             _client.Disconnect(DisconnectCause.DisconnectByClientLogic);
         }
 
-        public void OnStateChange(ClientState arg1, ClientState arg2)
+        public void OnStateChange(ClientState previousState, ClientState newState)
         {
-            Console.WriteLine(arg1.ToString() + " -> " + arg2.ToString());
+            Console.WriteLine(previousState.ToString() + " -> " + newState.ToString());
         }
 
         public void PrintState()
@@ -376,13 +376,13 @@ namespace Teldalix.GuestXr.Library
         
         public string[] GetMusclesFromRoom()
         {
-            string[] audios = new string[0];
+            string[] muscles = new string[0];
             if (_client.InRoom && _client.CurrentRoom.CustomProperties.ContainsKey("muscleRecordings"))
             {
-                audios = _client.CurrentRoom.CustomProperties["muscleRecordings"] as string[];
+                muscles = _client.CurrentRoom.CustomProperties["muscleRecordings"] as string[];
             }
 
-            return audios;
+            return muscles;
         }
         
         public List<string> GetTakesFromRoom()
