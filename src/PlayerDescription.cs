@@ -16,7 +16,7 @@ namespace Teldalix.GuestXr.Library
     }
     
     /// <summary>
-    /// Class containing the data properties of an player info.
+    /// Class containing the data properties of a player info.
     /// </summary>
     public class PlayerDescription : IPlayerInfo
     {
